@@ -49,9 +49,9 @@ namespace Map_Color_Tool
 
         static unsafe void Main(string[] args)
         {
-            var modPath = Path.GetFullPath(Path.Combine(Directory.GetCurrentDirectory(), "../../map"));
-            var definitionsPath = Path.Combine(modPath, "definition.csv");
-            var provincesPath = Path.Combine(modPath, "provinces.bmp");
+            var mapPath = Path.GetFullPath(Path.Combine(Directory.GetCurrentDirectory(), "../../map"));
+            var definitionsPath = Path.Combine(mapPath, "definition.csv");
+            var provincesPath = Path.Combine(mapPath, "provinces.bmp");
             var config = new CsvConfiguration(CultureInfo.InvariantCulture)
             {
                 Encoding = Encoding.ASCII,
@@ -100,7 +100,7 @@ namespace Map_Color_Tool
             definitions.ForEach(province => province.Placed = colors.Contains(province.Color));
 
             // Show unused provinces
-            using (var writer = new StreamWriter(Path.Combine(modPath, "unused.txt")))
+            using (var writer = new StreamWriter(Path.Combine(mapPath, "unused.txt")))
             {
                 Province last = null;
                 int last_id = -1;
@@ -139,7 +139,7 @@ namespace Map_Color_Tool
                  }
             }
 
-            using (var writer = new StreamWriter(Path.Combine(modPath, "small.txt")))
+            using (var writer = new StreamWriter(Path.Combine(mapPath, "small.txt")))
             {
                 // Find provinces w/ fewer than 30px
                 foreach (var kv in points)
