@@ -103,20 +103,20 @@ namespace Map_Color_Tool
             using (var writer = new StreamWriter(Path.Combine(mapPath, "unused.txt")))
             {
                 Province last = null;
-                int last_id = -1;
+                int first_id = -1;
                 int count = 0;
                 foreach (var prov in definitions.Where(p => p.Placed == false))
                 {
-                    if (last_id == -1)
+                    if (first_id == -1)
                     {
                         count = 0;
-                        last_id = prov.ID;
+                        first_id = prov.ID;
                     }
-                    else if (last_id + count != prov.ID)
+                    else if (first_id + count != prov.ID)
                     {
                         if (count > 1)
                         {
-                            writer.WriteLine($"{last_id} => {last.ID} ({count})");
+                            writer.WriteLine($"{first_id} => {last.ID} ({count})");
                         }
                         else
                         {
@@ -124,14 +124,14 @@ namespace Map_Color_Tool
                         }
 
                         count = 0;
-                        last_id = prov.ID;
+                        first_id = prov.ID;
                     }
                     last = prov;
                     count++;
                  }
                  if (count > 1)
                  {
-                    writer.WriteLine($"{last_id} => {last.ID} ({count})");
+                    writer.WriteLine($"{first_id} => {last.ID} ({count})");
                  }
                  else if (last != null)
                  {
